@@ -1,0 +1,24 @@
+using Godot;
+using OpenCvSharp;
+
+public class EyeDataProcessor
+{
+    public float MaxEyeDataAge { get; set; } = 0.1f;
+
+    public EyeDataProcessor()
+    {
+    }
+
+    public bool ValidateEyeData(EyeData eyeData, float frameTimestamp)
+    {
+        if (eyeData == null)
+            return false;
+
+        float eyeTimestamp = eyeData.Timestamp;
+
+        float age = frameTimestamp - eyeTimestamp;
+        bool isValid = age >= 0f && age <= MaxEyeDataAge;
+
+        return isValid;
+    }
+}
