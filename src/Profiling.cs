@@ -1,6 +1,9 @@
 using Godot;
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 
 /// <summary>
 /// Individual profiling result
@@ -29,6 +32,116 @@ public class InstrumentationSession
     public InstrumentationSession(string name)
     {
         Name = name;
+    }
+}
+
+/// <summary>
+/// Writes the profiling results of a session to a Chrome trace file (chrome://tracing)
+/// </summary>
+public class Instrumentor
+{
+    private static readonly Instrumentor _instance = new Instrumentor();
+    private readonly object _lock = new object();
+    private InstrumentationSession _currentSession;
+    private StreamWriter _outputStream;
+    private int _profileCount;
+
+    public static Instrumentor Get()
+    {
+        return _instance;
+    }
+
+    public void BeginSession(string name, string filepath = "results.json")
+    {
+        lock (_lock)
+        {
+            InternalEndSession();
+            _outputStream = new StreamWriter(filepath);
+            _currentSession = new InstrumentationSession(name);
+            _profileCount = 0;
+            _outputStream.Write("{\"otherData\": {},\"traceEvents\":[");
+            _outputStream.Flush();
+        }
+    }
+
+    public void EndSession()
+    {
+        lock (_lock)
+        {
+            InternalEndSession();
+        }
+    }
+
+    public void WriteProfile(ProfileResult result, int threadId)
+    {
+        lock (_lock)
+        {
+            if (_currentSession == null)
+            {
+                return;
+            }
+
+            if (_profileCount++ > 0)
+            {
+                _outputStream.Write(",");
+            }
+            _outputStream.Write($"{{\"cat\":\"function\",\"dur\":{result.End - result.Start},\"name\":{JsonSerializer.Serialize(result.Name)},\"ph\":\"X\",\"pid\":0,\"tid\":{threadId},\"ts\":{result.Start}}}");
+            _outputStream.Flush();
+        }
+    }
+
+    private void InternalEndSession()
+    {
+        if (_currentSession == null)
+        {
+            return;
+        }
+
+        _outputStream.Write("]}");
+        _outputStream.Dispose();
+        _outputStream = null;
+        _currentSession = null;
+    }
+}
+
+/// <summary>
+/// Times a scope from its creation until it is disposed, then writes it to the current session
+/// </summary>
+public class InstrumentationTimer : IDisposable
+{
+    private static readonly Stopwatch _clock = Stopwatch.StartNew();
+    private readonly string _name;
+    private readonly long _start;
+    private bool _stopped;
+
+    public InstrumentationTimer(string name)
+    {
+        _name = name;
+        _start = Microseconds();
+    }
+
+    public void Dispose()
+    {
+        Stop();
+    }
+
+    public void Stop()
+    {
+        if (_stopped)
+        {
+            return;
+        }
+
+        _stopped = true;
+        if (Profiling.Enabled)
+        {
+            Instrumentor.Get().WriteProfile(new ProfileResult(_name, _start, Microseconds()), System.Environment.CurrentManagedThreadId);
+        }
+    }
+
+    private static long Microseconds()
+    {
+        return _clock.ElapsedTicks * 1_000_000 / Stopwatch.Frequency;
     }
 }
 

@@ -1,6 +1,6 @@
 using Godot;
 using System;
-using VellaRia;
+using BSEnroll;
 using ImGuiNET;
 using System.Numerics;
 using ETPreferences;
@@ -44,6 +44,38 @@ public partial class Ui : Node
 	public delegate void DisableCameraEventHandler();
 	[Signal]
 	public delegate void EnableCameraEventHandler();
+
+	public override void _Ready()
+	{
+		UserDataManager.Instance.UserIdChanged += OnUserIdChanged;
+		UserDataManager.Instance.UserTrainedModelsChanged += OnUserTrainedModelsChanged;
+	}
+
+	public override void _Process(double delta)
+	{
+		if (hault_render)
+		{
+			return;
+		}
+
+		// Lower the frame rate while the window is not focused
+		Engine.MaxFps = DisplayServer.WindowIsFocused() ? UI_FPS : UI_unfocus_FPS;
+
+		// Offer the models downloaded before when there is no user
+		modelCheckTimer += (float)delta;
+		if (modelCheckTimer >= MODEL_CHECK_INTERVAL)
+		{
+			modelCheckTimer = 0f;
+			UpdateDownloadedModels();
+		}
+
+		ImGui.SetNextWindowPos(Vector2.Zero);
+		ImGui.SetNextWindowSize(ImGui.GetIO().DisplaySize);
+		ImGui.Begin("Beyond Eyetracking", ImGuiWindowFlags.NoDecoration | ImGuiWindowFlags.NoMove);
+		ImGui.SetWindowFontScale(windowScale);
+		RenderHomeSettings();
+		ImGui.End();
+	}
 
 	// Function to update downloaded models
 	private void UpdateDownloadedModels()
@@ -302,7 +334,8 @@ public partial class Ui : Node
 			}
 		}
 
-		if (ImGui.BeginPopupModal("Enroll Confirm", ImGuiWindowFlags.AlwaysAutoResize))
+		bool enrollPopupOpen = true;
+		if (ImGui.BeginPopupModal("Enroll Confirm", ref enrollPopupOpen, ImGuiWindowFlags.AlwaysAutoResize))
 		{
 			ImGui.Text("Performing an enrollment will disrupt any active VR session. Your eyes must be in\nyour headset to begin eyetracking enrollment.");
 			ImGui.Spacing();

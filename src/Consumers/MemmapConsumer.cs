@@ -177,7 +177,7 @@ public partial class MemmapConsumer : EyeTrackingConsumer
         }
     }
     
-    private Vector3 AnglesToVector(float pitch, float yaw)
+    internal static Vector3 AnglesToVector(float pitch, float yaw)
     {
         // Convert angles from degrees to radians
         float pitchRad = (float)(pitch * Math.PI / 180.0);

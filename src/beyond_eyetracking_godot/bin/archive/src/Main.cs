@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using System.Threading;
+using Mutex = System.Threading.Mutex;
 using BSEnroll;
 using ETPreferences;
 
@@ -72,7 +73,7 @@ public partial class Main : Node
                 if (!etSettings.downloaded_models.Contains(localizedPath))
                 {
                     etSettings.downloaded_models.Add(localizedPath);
-                    ET_Preferences.EyeTrackingPreferences.WriteSettingsFile();
+                    EyeTrackingPreferences.WriteSettingsFile();
                 }
                 gazeEstimation.LoadModel(modelPath);
             };

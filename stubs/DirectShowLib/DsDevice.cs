@@ -1,0 +1,32 @@
+// Stand-in for DirectShowLib (DirectShow is Windows-only): lists the video input devices in index order,
+// on Linux from /sys/class/video4linux/videoN/name.
+using System;
+using System.IO;
+using System.Linq;
+
+namespace DirectShowLib
+{
+    public static class FilterCategory
+    {
+        public static readonly Guid VideoInputDevice = new("860BB310-5D01-11d0-BD3B-00A0C911CE86");
+    }
+
+    public class DsDevice
+    {
+        private const string VideoDevices = "/sys/class/video4linux";
+
+        public string Name { get; }
+
+        private DsDevice(string name) => Name = name;
+
+        public static DsDevice[] GetDevicesOfCat(Guid filterCategory)
+        {
+            if (filterCategory != FilterCategory.VideoInputDevice || !Directory.Exists(VideoDevices))
+                return [];
+            return Directory.GetDirectories(VideoDevices, "video*")
+                .OrderBy(dir => int.Parse(Path.GetFileName(dir)[5..]))
+                .Select(dir => new DsDevice(File.ReadAllText(Path.Combine(dir, "name")).Trim()))
+                .ToArray();
+        }
+    }
+}

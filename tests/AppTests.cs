@@ -1,0 +1,171 @@
+using System.Text.Json;
+using ETPreferences;
+using Xunit;
+
+// The app as a user runs it: the host program with typed lines, a fresh user:// folder, the backend stand-in.
+public class AppTests : IClassFixture<Backend>
+{
+    private const string Token = "test-token-1234";
+    private const string Ui = "=== UI ===";
+    private readonly Backend _backend;
+
+    public AppTests(Backend backend) => _backend = backend;
+
+    private string NewUser(Action<ET_Preferences> settings = null)
+    {
+        string xdgDataHome = Repo.TempDir();
+        var preferences = new ET_Preferences { backend_url = _backend.Url };
+        settings?.Invoke(preferences);
+        Directory.CreateDirectory(Path.GetDirectoryName(Repo.SettingsFile(xdgDataHome)));
+        File.WriteAllText(Repo.SettingsFile(xdgDataHome), JsonSerializer.Serialize(preferences));
+        return xdgDataHome;
+    }
+
+    private static Proc Start(string xdgDataHome, string args = "") => new Proc("Run", args, xdgDataHome);
+
+    [Fact]
+    public void StartJoinsEveryPartAndWritesTheProfilingSessionAtExit()
+    {
+        string user = NewUser();
+        string results = Path.Combine(Repo.Src, "results.json");
+        File.Delete(results);
+        using (var app = Start(user))
+        {
+            app.WaitFor(Ui);
+            string output = app.Quit();
+            Assert.Contains("GazeEstimation initialized successfully", output);
+            Assert.Contains("Disabled VRCFT Consumer", output);
+            Assert.Contains("Disabled Debug Viewer", output);
+            Assert.Contains("[x] VRChat OSC", output);
+            Assert.Contains("Ending session", output);
+        }
+        using (var trace = JsonDocument.Parse(File.ReadAllText(results)))
+            Assert.Equal(JsonValueKind.Array, trace.RootElement.GetProperty("traceEvents").ValueKind);
+
+        using var again = Start(user);
+        again.WaitFor(Ui);
+        Assert.DoesNotContain("already running", again.Quit());
+    }
+
+    [Fact]
+    public void SecondStartShowsTheErrorDialogWithoutUiAndQuitsWhenConfirmed()
+    {
+        string user = NewUser();
+        using var first = Start(user);
+        first.WaitFor(Ui);
+
+        using var second = Start(user);
+        second.WaitFor("Beyond Eyetracking is already running.");
+        second.Type("");
+        Assert.True(second.WaitForExit());
+        Assert.DoesNotContain(Ui, second.Output);
+
+        using var enrollment = Start(user, $"--user-id tester --token {Token} --enroll 1");
+        enrollment.WaitFor("Failed to start enrollment!");
+        first.Quit();
+    }
+
+    [Fact]
+    public void CameraCheckBoxSearchesEverySecondUntilReleasedAndIsSaved()
+    {
+        string user = NewUser(settings => settings.camera_enabled = false);
+        using var app = Start(user);
+        app.WaitFor("[ ] Camera Enabled");
+
+        app.Type("key UpArrow", "key Space");
+        app.WaitFor("Camera enabled: True");
+        app.WaitFor("Failed to find eyetracking cameras. Trying again...", 2);
+        Assert.True(Repo.ReadSettings(user).camera_enabled);
+
+        app.Type("key Space");
+        app.WaitFor("Camera released");
+        int searches = app.Count("Attempting to find eyetracking cameras");
+        Thread.Sleep(1500);
+        Assert.Equal(searches, app.Count("Attempting to find eyetracking cameras"));
+        Assert.False(Repo.ReadSettings(user).camera_enabled);
+        app.Quit();
+    }
+
+    [Fact]
+    public void OutputCheckBoxesAreAppliedSavedAndComeBackAtTheNextStart()
+    {
+        string user = NewUser();
+        using (var app = Start(user))
+        {
+            app.WaitFor(Ui);
+            app.Type("key DownArrow", "key Space");
+            app.WaitFor("Disabled VRChat Consumer");
+            app.Type("key DownArrow", "key DownArrow", "key Space");
+            app.WaitFor("Enabled Debug Viewer");
+            app.Quit();
+        }
+        var saved = Repo.ReadSettings(user);
+        Assert.False(saved.submit_to_vrchat_osc);
+        Assert.True(saved.submit_to_viewer);
+
+        using var restarted = Start(user);
+        string output = restarted.WaitFor(Ui);
+        Assert.Contains("[ ] VRChat OSC", output);
+        Assert.Contains("[x] Viewer", output);
+        Assert.Contains("Disabled VRChat Consumer", restarted.Quit());
+    }
+
+    [Fact]
+    public void TokenShowsTheUsersModelsAndTheChosenModelIsLoadedAgainAtTheNextStart()
+    {
+        string user = NewUser();
+        using (var app = Start(user))
+        {
+            app.WaitFor(Ui);
+            app.Type("key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow", "key Enter", "text wrong-token", "key Enter");
+            app.WaitFor("Testing token refused by the backend (401)");
+            app.Type("clip " + Token, "key RightArrow", "key Space");
+            app.WaitFor("User ID: tester");
+            app.WaitFor("Available Models (1)");
+
+            app.Type("key DownArrow", "key Space", "key Space");
+            app.WaitFor("Neural network model loaded successfully");
+            app.Quit();
+        }
+        var saved = Repo.ReadSettings(user);
+        Assert.Equal(Token, saved.user_testing_token);
+        Assert.Equal("tester/2025-06-01_12-00-00/gaze.model", saved.selected_model);
+        Assert.True(File.Exists(Assert.Single(saved.downloaded_models)));
+
+        using var restarted = Start(user);
+        restarted.WaitFor("Neural network model loaded successfully");
+        restarted.WaitFor("User ID: tester");
+        Assert.DoesNotContain("downloading", restarted.Quit());
+    }
+
+    [Fact]
+    public void WithoutAUserTheModelsDownloadedBeforeAreOffered()
+    {
+        string model = Path.Combine(Repo.TempDir(), "2025-06-01_12-00-00_gaze.model");
+        File.Copy(Repo.SampleModel, model);
+        using var app = Start(NewUser(settings => settings.downloaded_models.Add(model)));
+        app.WaitFor("Available Models (1)", seconds: 15);
+        app.Type("key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow", "key Space", "key Space");
+        app.WaitFor("Neural network model loaded successfully");
+        app.Quit();
+    }
+
+    [Fact]
+    public void PerformEnrollmentOpensTheEnrollSceneWhereStartReportsTheMissingCamera()
+    {
+        using var app = Start(NewUser(settings => settings.user_testing_token = Token));
+        app.WaitFor("User ID: tester");
+        app.Type("key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow", "key Space");
+        app.WaitFor("Click start when you are ready.");
+        app.Type("key RightArrow", "key RightArrow", "key Space");
+        app.WaitFor("changing to enroll scene");
+        app.WaitFor("OpenXR initialized successfully");
+        Assert.Contains("Ending session", app.Output);
+
+        app.Type("start");
+        app.WaitFor("Failed to start recording: Unable to initialize eyetracking cameras.");
+        app.Type("pause");
+        app.WaitFor("Not recording");
+        app.Quit();
+    }
+}
