@@ -87,6 +87,21 @@ public class AppTests : IClassFixture<Backend>
     }
 
     [Fact]
+    public void ABigeyeCameraThatCannotBeOpenedShowsTheRedErrorWhileSearching()
+    {
+        string devices = Repo.TempDir();
+        Directory.CreateDirectory(Path.Combine(devices, "video0"));
+        File.WriteAllText(Path.Combine(devices, "video0/name"), "Bigeye Camera\n");
+        using var app = new Proc("Run", "", NewUser(settings => settings.camera_enabled = false), devices);
+        app.WaitFor("[ ] Camera Enabled");
+        Assert.DoesNotContain("! Failed to start eyetracking cameras", app.Output);
+        app.Type("key UpArrow", "key Space");
+        app.WaitFor("Found Bigeye camera at index 0");
+        app.WaitFor("! Failed to start eyetracking cameras. Is another app using it?");
+        app.Quit();
+    }
+
+    [Fact]
     public void OutputCheckBoxesAreAppliedSavedAndComeBackAtTheNextStart()
     {
         string user = NewUser();

@@ -52,7 +52,7 @@ sealed class Proc : IDisposable
     private readonly Process _process;
     private readonly StringBuilder _output = new();
 
-    public Proc(string project, string args, string xdgDataHome = null)
+    public Proc(string project, string args, string xdgDataHome = null, string videoDevices = null)
     {
         var info = new ProcessStartInfo("dotnet", $"\"{Repo.Output(project)}\" {args}")
         {
@@ -60,6 +60,8 @@ sealed class Proc : IDisposable
         };
         if (xdgDataHome != null)
             info.Environment["XDG_DATA_HOME"] = xdgDataHome;
+        if (videoDevices != null)
+            info.Environment["VIDEO4LINUX_DIR"] = videoDevices;
         _process = Process.Start(info);
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };

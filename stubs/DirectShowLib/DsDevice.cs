@@ -1,5 +1,5 @@
 // Stand-in for DirectShowLib (DirectShow is Windows-only): lists the video input devices in index order,
-// on Linux from /sys/class/video4linux/videoN/name.
+// on Linux from /sys/class/video4linux/videoN/name (or the folder that $VIDEO4LINUX_DIR names).
 using System;
 using System.IO;
 using System.Linq;
@@ -13,7 +13,7 @@ namespace DirectShowLib
 
     public class DsDevice
     {
-        private const string VideoDevices = "/sys/class/video4linux";
+        private static readonly string VideoDevices = Environment.GetEnvironmentVariable("VIDEO4LINUX_DIR") ?? "/sys/class/video4linux";
 
         public string Name { get; }
 
