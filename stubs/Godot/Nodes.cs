@@ -157,7 +157,7 @@ namespace Godot
 
         internal void PropagateProcess(double delta)
         {
-            _Process(delta);
+            SceneTree.Guard(() => _Process(delta));
             foreach (var child in _children.ToArray())
                 child.PropagateProcess(delta);
         }
@@ -295,7 +295,7 @@ namespace Godot
         internal void Iteration(double delta)
         {
             while (Deferred.TryDequeue(out var action))
-                action();
+                Guard(action);
             SwitchScene();
             Root.PropagateProcess(delta);
         }
@@ -303,8 +303,21 @@ namespace Godot
         internal void Finish()
         {
             while (Deferred.TryDequeue(out var action))
-                action();
+                Guard(action);
             Root.Leave();
+        }
+
+        // Like the engine, a script's unhandled exception is printed and the main loop goes on.
+        internal static void Guard(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                GD.PrintErr($"Unhandled exception: {e}");
+            }
         }
 
         private void SwitchScene()
