@@ -151,7 +151,7 @@ namespace Godot
             if (_readyFirst)
             {
                 _readyFirst = false;
-                _Ready();
+                SceneTree.Guard(_Ready);
             }
         }
 
@@ -166,7 +166,7 @@ namespace Godot
         {
             foreach (var child in _children.AsEnumerable().Reverse().ToArray())
                 child.Leave();
-            _ExitTree();
+            SceneTree.Guard(_ExitTree);
             _tree = null;
         }
 
