@@ -83,7 +83,7 @@ namespace Godot
             p.X.Z * v.X + p.Y.Z * v.Y + p.Z.Z * v.Z + p.W.Z * v.W,
             p.X.W * v.X + p.Y.W * v.Y + p.Z.W * v.Z + p.W.W * v.W);
 
-        // Gauss-Jordan elimination with partial pivoting on the 4x4 matrix (m[column, row]).
+        // Gauss-Jordan elimination with partial pivoting on the 4x4 matrix beside the identity (m[row, column]).
         public Projection Inverse()
         {
             Vector4[] columns = [X, Y, Z, W];
