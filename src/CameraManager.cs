@@ -48,6 +48,9 @@ public partial class CameraManager : Node
     // to detect a device returning the same frame repeatedly.
     private string lastFrameHash = "";
 
+    // Held while a frame is read and while the capture is released, which other threads do.
+    private readonly object _captureLock = new object();
+
     // VID and PID of eye tracker.
     const int BSPR_VENDOR_ID = 13757; // 0x359D
     const int BSPR_PRODUCT_ID = 257; // 0x0101
@@ -229,7 +232,9 @@ private bool SetupCamera()
         try
         {
             var frame = new Mat();
-            if (_videoCapture.Grab() && _videoCapture.Retrieve(frame) && !frame.Empty())
+            bool grabbed;
+            lock (_captureLock) grabbed = _videoCapture is not null && _videoCapture.Grab() && _videoCapture.Retrieve(frame);
+            if (grabbed && !frame.Empty())
             {
                 captureFailureCount = 0;
 
@@ -314,14 +319,17 @@ private bool SetupCamera()
 
     public void ReleaseCamera()
     {
-        if (_videoCapture is not null)
+        lock (_captureLock)
         {
-            if (_videoCapture.IsOpened())
+            if (_videoCapture is not null)
             {
-                _videoCapture.Release();
+                if (_videoCapture.IsOpened())
+                {
+                    _videoCapture.Release();
+                }
+                _videoCapture.Dispose();
+                _videoCapture = null;
             }
-            _videoCapture.Dispose();
-            _videoCapture = null;
         }
 
         // Stop search thread if it's running
