@@ -102,6 +102,30 @@ public class AppTests : IClassFixture<Backend>
     }
 
     [Fact]
+    public void BigeyeFramesReachVRChatAsTheNetworksGazeUntilTheCameraIsTurnedOff()
+    {
+        const string Gaze = "/tracking/eye/LeftRightPitchYaw ,ffff";
+        string model = Path.Combine(Repo.TempDir(), "2025-06-01_12-00-00_gaze.model");
+        File.Copy(Repo.SampleModel, model);
+        using var vrchat = new Proc("OscReceiver", "9000");
+        vrchat.WaitFor("OSC receiver listening");
+        string user = NewUser(settings => { settings.downloaded_models.Add(model); settings.selected_model = model; });
+        using var app = new Proc("Run", "", user, bigeyeFrames: "stubs/Run/bigeye.mp4");
+        vrchat.WaitFor(Gaze, 20);
+        // The last frame's top-left corner is black.
+        app.WaitFor("Attempting to reset camera via HID command");
+
+        app.Type("key UpArrow", "key Space");
+        app.WaitFor("Camera enabled: False");
+        Thread.Sleep(300);
+        int sent = vrchat.Count(Gaze);
+        Thread.Sleep(1500);
+        Assert.Equal(sent, vrchat.Count(Gaze));
+        Assert.True(vrchat.Output.Split('\n').Where(line => line.StartsWith(Gaze)).Distinct().Count() > 10);
+        app.Quit();
+    }
+
+    [Fact]
     public void OutputCheckBoxesAreAppliedSavedAndComeBackAtTheNextStart()
     {
         string user = NewUser();

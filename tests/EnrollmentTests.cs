@@ -2,7 +2,6 @@ using System.IO.Compression;
 using BSEnroll;
 using ETPreferences;
 using Godot;
-using OpenCvSharp;
 using Xunit;
 
 // Enrollment: the scene's signals, the recording, the frustum it keeps, and the upload that queues training.
@@ -12,87 +11,89 @@ public class EnrollmentTests : IClassFixture<Backend>
 
     public EnrollmentTests(Backend backend) => _backend = backend;
 
-    private static void WaitUntil(Func<bool> condition)
+    // Frames of the tree as the host runs them, the Bigeye camera's stand-in included, until the condition holds.
+    private static void RunUntil(SceneTree tree, Func<bool> condition)
     {
-        for (int i = 0; i < 200 && !condition(); i++)
-            Thread.Sleep(50);
+        for (int i = 0; i < 500 && !condition(); i++)
+        {
+            tree.Iteration(0.02);
+            BigeyeCamera.HandOver(tree.Root);
+            Thread.Sleep(20);
+        }
         Assert.True(condition());
     }
 
     [Fact]
-    public void TestAcquisitionReportsMissingSceneReferencesAndACameraThatCannotStart()
+    public void TestAcquisitionReportsMissingSceneReferences()
     {
         var errors = new List<string>();
-        var results = new List<string>();
         var bare = new TestAcquisition();
         bare.RecordingError += errors.Add;
         var tree = new SceneTree(_ => bare);
         tree.Start("");
         tree.Finish();
         Assert.Equal(["Required scene resources not found."], errors);
-
-        var acquisition = new TestAcquisition { VrCamera = new Camera3D(), XrOrigin = new XROrigin3D(), Target = new Node3D() };
-        acquisition.RecordingError += errors.Add;
-        acquisition.RecordingResult += results.Add;
-        tree = new SceneTree(_ => acquisition);
-        tree.Start("");
-        acquisition.Wrap_StartRecording();
-        WaitUntil(() => errors.Count == 2);
-        acquisition.Wrap_StopRecording();
-        tree.Finish();
-        Assert.Equal("Unable to initialize eyetracking cameras.", errors[1]);
-        Assert.Empty(results);
     }
 
     [Fact]
-    public async Task RecordingIsUploadedWithProgressQueuedForTrainingAndCleared()
+    public async Task RecordingOfTheCameraIsUploadedWithProgressQueuedForTrainingAndCleared()
     {
         Directory.SetCurrentDirectory(Repo.TempDir());
+        Environment.SetEnvironmentVariable("BIGEYE_FRAMES", Path.Combine(Repo.Root, "stubs/Run/bigeye.mp4"));
         try
         {
+            ET_Preferences.Instance.backend_url = _backend.Url;
+            UserDataManager.Instance.TestingToken = "test-token-1234";
+            var camera = new Camera3D();
+            var acquisition = new TestAcquisition { VrCamera = camera, XrOrigin = new XROrigin3D(), Target = new Node3D() };
+            var errors = new List<string>();
+            var statuses = new List<string>();
+            var progress = new List<double>();
+            acquisition.RecordingError += errors.Add;
+            acquisition.UploadStatus += statuses.Add;
+            acquisition.UploadProgression += progress.Add;
+            var tree = new SceneTree(_ => acquisition);
+            tree.Start("");
+            RunUntil(tree, () => UserDataManager.Instance.UserId == "tester");
+
+            // The first start finds the camera busy; the stand-in hands it over to the next.
+            acquisition.Wrap_StartRecording();
+            RunUntil(tree, () => errors.Count == 1);
+            acquisition.Wrap_StartRecording();
+            RunUntil(tree, () => Directory.Exists("recorded_data/frames") && Directory.GetFiles("recorded_data/frames").Length >= 2);
             var headset = XRServer.FindInterface("OpenXR");
-            var left = headset.GetProjectionForView(0, 1, 0.05, 4000);
-            var right = headset.GetProjectionForView(1, 1, 0.05, 4000);
-            var recorder = new DataRecorder("recorded_data");
-            recorder.Start();
-            using (var frame = new Mat(400, 800, MatType.CV_8UC1, Scalar.All(90)))
-                recorder.RecordFrame(frame, 1);
-            recorder.RecordEyeData(1, 0.5f, new EyeData(new Vector2(0.25f, 0.5f), new Vector2(0.75f, 0.5f)));
-            recorder.RecordFrustum(left, right, 0.05f, 4000f);
-            recorder.Cleanup();
-            Assert.Contains("1,0.5000,0.250000,0.500000,0.750000,0.500000", File.ReadAllText("recorded_data/eye_data.csv"));
+            var size = headset.GetRenderTargetSize();
             var frustum = new FrustumLoader();
             Assert.True(frustum.LoadFrustumData());
-            Assert.Equal((left, right, 4000f), (frustum.LeftProjection, frustum.RightProjection, frustum.FarClip));
+            Assert.Equal(headset.GetProjectionForView(1, size.X / size.Y, camera.Near, camera.Far), frustum.RightProjection);
 
-            ET_Preferences.Instance.backend_url = _backend.Url;
-            var source = new TestAcquisition();
-            var progress = new List<double>();
-            source.UploadProgression += progress.Add;
-            var tree = new SceneTree(_ => new AcquisitionManager { AcquisitionSource = source });
-            tree.Start("");
-            var manager = (AcquisitionManager)tree.CurrentScene;
-
-            UserDataManager.Instance.TestingToken = "refused-token";
-            Assert.False(await manager.UploadData("tester", null, new UploadProgress { acquisition = source }));
-            Assert.True(File.Exists("recorded_data/frames/frame_000001.png"));
-
-            UserDataManager.Instance.TestingToken = "test-token-1234";
-            Assert.True(await manager.UploadData("tester", null, new UploadProgress { acquisition = source }));
-            tree.Iteration(0);
-            tree.Finish();
-
+            acquisition.Wrap_StopRecording();
+            RunUntil(tree, () => statuses.Count == 2);
+            Assert.Equal(["Unable to initialize eyetracking cameras."], errors);
+            Assert.Equal(["Uploading", "Success"], statuses);
             Assert.Equal(0, progress.First());
             Assert.Equal(1, progress.Last());
             string upload = Assert.Single(Directory.GetFiles(Path.Combine(_backend.Data, "uploads/tester")));
             using (var zip = ZipFile.OpenRead(upload))
-                Assert.Equal(["eye_data.csv", "frames/frame_000001.png", "frustum_data.json"], zip.Entries.Select(e => e.FullName).Order());
+            {
+                var frames = zip.Entries.Count(entry => entry.FullName.StartsWith("frames/frame_"));
+                using var eyeData = new StreamReader(zip.GetEntry("eye_data.csv").Open());
+                Assert.Equal(frames + 1, eyeData.ReadToEnd().Trim().Split('\n').Length);
+                Assert.NotNull(zip.GetEntry("frustum_data.json"));
+            }
             Assert.Contains(Path.GetFileName(upload), File.ReadAllText(Path.Combine(_backend.Data, "jobs.json")));
             Assert.False(Directory.Exists("recorded_data/frames"));
             Assert.True(File.Exists("recorded_data/frustum_data.json"));
+
+            UserDataManager.Instance.TestingToken = "refused-token";
+            var manager = acquisition.GetNode<AcquisitionManager>("AcquisitionManager");
+            Assert.False(await manager.UploadData("tester", null, new UploadProgress { acquisition = acquisition }));
+            tree.Finish();
+            Assert.Single(Directory.GetFiles(Path.Combine(_backend.Data, "uploads/tester")));
         }
         finally
         {
+            Environment.SetEnvironmentVariable("BIGEYE_FRAMES", null);
             Directory.SetCurrentDirectory(Repo.Src);
         }
     }

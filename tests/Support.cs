@@ -52,7 +52,7 @@ sealed class Proc : IDisposable
     private readonly Process _process;
     private readonly StringBuilder _output = new();
 
-    public Proc(string project, string args, string xdgDataHome = null, string videoDevices = null)
+    public Proc(string project, string args, string xdgDataHome = null, string videoDevices = null, string bigeyeFrames = null)
     {
         var info = new ProcessStartInfo("dotnet", $"\"{Repo.Output(project)}\" {args}")
         {
@@ -62,6 +62,8 @@ sealed class Proc : IDisposable
             info.Environment["XDG_DATA_HOME"] = xdgDataHome;
         if (videoDevices != null)
             info.Environment["VIDEO4LINUX_DIR"] = videoDevices;
+        if (bigeyeFrames != null)
+            info.Environment["BIGEYE_FRAMES"] = bigeyeFrames;
         _process = Process.Start(info);
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
@@ -117,7 +119,7 @@ sealed class Proc : IDisposable
     }
 }
 
-// The backend stand-in on a free loopback port, with its own copy of the shipped data.
+// The backend stand-in on a free loopback port, with its own copy of the shipped data (not of a run's uploads and jobs).
 public sealed class Backend : IDisposable
 {
     private readonly Proc _process;
@@ -129,6 +131,8 @@ public sealed class Backend : IDisposable
         foreach (var file in Directory.GetFiles(Path.Combine(Repo.Root, "stubs/Backend/data"), "*", SearchOption.AllDirectories))
         {
             string copy = Path.Combine(Data, Path.GetRelativePath(Path.Combine(Repo.Root, "stubs/Backend/data"), file));
+            if (copy.Contains("/uploads/") || copy.EndsWith("/jobs.json"))
+                continue;
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
             File.Copy(file, copy);
         }

@@ -1,5 +1,6 @@
 // Stand-in for DirectShowLib (DirectShow is Windows-only): lists the video input devices in index order,
-// on Linux from /sys/class/video4linux/videoN/name (or the folder that $VIDEO4LINUX_DIR names).
+// on Linux from /sys/class/video4linux/videoN/name (or the folder that $VIDEO4LINUX_DIR names), then, while
+// $BIGEYE_FRAMES is set, the Bigeye camera's stand-in (the host hands the app a capture of those frames).
 using System;
 using System.IO;
 using System.Linq;
@@ -21,12 +22,16 @@ namespace DirectShowLib
 
         public static DsDevice[] GetDevicesOfCat(Guid filterCategory)
         {
-            if (filterCategory != FilterCategory.VideoInputDevice || !Directory.Exists(VideoDevices))
+            if (filterCategory != FilterCategory.VideoInputDevice)
                 return [];
-            return Directory.GetDirectories(VideoDevices, "video*")
-                .OrderBy(dir => int.Parse(Path.GetFileName(dir)[5..]))
-                .Select(dir => new DsDevice(File.ReadAllText(Path.Combine(dir, "name")).Trim()))
-                .ToArray();
+            var devices = Directory.Exists(VideoDevices)
+                ? Directory.GetDirectories(VideoDevices, "video*")
+                    .OrderBy(dir => int.Parse(Path.GetFileName(dir)[5..]))
+                    .Select(dir => new DsDevice(File.ReadAllText(Path.Combine(dir, "name")).Trim()))
+                : [];
+            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BIGEYE_FRAMES")))
+                devices = devices.Append(new DsDevice("Bigeye (BIGEYE_FRAMES)"));
+            return devices.ToArray();
         }
     }
 }

@@ -122,6 +122,7 @@ namespace Godot
         }
 
         public Node GetParent() => _parent;
+        internal IReadOnlyList<Node> Children => _children;
         public SceneTree GetTree() => _tree;
         public Viewport GetViewport() => _tree?.Root;
         public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);

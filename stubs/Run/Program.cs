@@ -1,6 +1,7 @@
 // The host's part of the Godot engine (the engine and the imgui-godot addon can't be had here): calls the game
 // assembly's entry, builds the first scene as the editor's scene files would, and runs frames until quit.
 // The terminal is the window: the UI's text (ImGui's log) is printed whenever it changes, typed lines are input.
+// Each frame the Bigeye camera's stand-in (BigeyeCamera.cs) may hand a camera over.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -22,6 +23,8 @@ public static class Host
 
     public static int Main(string[] args)
     {
+        if (Environment.GetEnvironmentVariable("BIGEYE_FRAMES") is { Length: > 0 } frames)
+            Environment.SetEnvironmentVariable("BIGEYE_FRAMES", Path.GetFullPath(frames));
         Directory.SetCurrentDirectory(ProjectDir());
         return Run(args, Console.In);
     }
@@ -64,6 +67,7 @@ public static class Host
                 Type(line, tree, window);
             window.NewFrame(frameStart - last);
             tree.Iteration(frameStart - last);
+            BigeyeCamera.HandOver(tree.Root);
             window.EndFrame();
             last = frameStart;
             double frameTime = 1.0 / (Engine.MaxFps > 0 ? Engine.MaxFps : 60);
