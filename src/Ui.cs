@@ -81,6 +81,7 @@ public partial class Ui : Node
 	private void UpdateDownloadedModels()
 	{
 		if (etSettings.downloaded_models.Count > 0 &&
+			model_names != etSettings.downloaded_models &&
 			string.IsNullOrEmpty(UserDataManager.Instance.UserId))
 		{
 			// Update model_names with the found models
@@ -102,6 +103,7 @@ public partial class Ui : Node
 	private void OnUserTrainedModelsChanged(Godot.Collections.Array<string> newUserTrainedModels)
 	{
 		model_names = (Godot.Collections.Array<string>)(newUserTrainedModels);
+		selectedModelIndex = -1;
 
 		if (!string.IsNullOrEmpty(etSettings.selected_model))
 		{

@@ -178,15 +178,28 @@ public class AppTests : IClassFixture<Backend>
     }
 
     [Fact]
-    public void WithoutAUserTheModelsDownloadedBeforeAreOffered()
+    public void WithoutAUserTheModelsDownloadedBeforeAreOfferedOnceAndAShorterListOfAUserClearsTheChoice()
     {
-        string model = Path.Combine(Repo.TempDir(), "2025-06-01_12-00-00_gaze.model");
-        File.Copy(Repo.SampleModel, model);
-        using var app = Start(NewUser(settings => settings.downloaded_models.Add(model)));
-        app.WaitFor("Available Models (1)", seconds: 15);
-        app.Type("key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow", "key Space", "key Space");
-        app.WaitFor("Neural network model loaded successfully");
-        app.Quit();
+        string folder = Repo.TempDir();
+        string[] models = [Path.Combine(folder, "2025-06-01_12-00-00_gaze.model"), Path.Combine(folder, "2025-07-01_12-00-00_gaze.model")];
+        foreach (var model in models)
+            File.Copy(Repo.SampleModel, model);
+        using var app = Start(NewUser(settings => { foreach (var model in models) settings.downloaded_models.Add(model); }));
+        app.WaitFor("Available Models (2)", seconds: 15);
+        app.Type("key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow", "key Space", "key DownArrow", "key Space");
+        app.WaitFor("Selected model: " + models[1]);
+        Assert.Contains("Neural network model loaded successfully", app.Output);
+
+        // The downloaded models are checked again every 5 s; the choice is not made again
+        Thread.Sleep(6000);
+        Assert.Equal(1, app.Count("Selected model"));
+
+        // The user's list holds one model, not the chosen one
+        app.Type("key UpArrow", "key Enter", "text " + Token, "key Enter");
+        app.WaitFor("User ID: tester");
+        string output = app.Quit();
+        Assert.Contains("Available Models (1):\n{ None Selected }", output);
+        Assert.DoesNotContain("Unhandled exception", output);
     }
 
     [Fact]
