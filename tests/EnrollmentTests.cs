@@ -44,7 +44,8 @@ public class EnrollmentTests : IClassFixture<Backend>
         {
             ET_Preferences.Instance.backend_url = _backend.Url;
             UserDataManager.Instance.TestingToken = "test-token-1234";
-            var camera = new Camera3D();
+            // The headset looks sideways, along +X
+            var camera = new Camera3D { Transform = new Transform3D(new Basis(new(0, 0, 1), new(0, 1, 0), new(-1, 0, 0)), new Vector3()) };
             var acquisition = new TestAcquisition { VrCamera = camera, XrOrigin = new XROrigin3D(), Target = new Node3D() };
             var errors = new List<string>();
             var statuses = new List<string>();
@@ -66,6 +67,8 @@ public class EnrollmentTests : IClassFixture<Backend>
             var frustum = new FrustumLoader();
             Assert.True(frustum.LoadFrustumData());
             Assert.Equal(headset.GetProjectionForView(1, size.X / size.Y, camera.Near, camera.Far), frustum.RightProjection);
+            var manager = acquisition.GetNode<AcquisitionManager>("AcquisitionManager");
+            Assert.Equal((-1.5f, 0f), (manager.GlobalPosition.X, manager.GlobalPosition.Z));
 
             acquisition.Wrap_StopRecording();
             RunUntil(tree, () => statuses.Count == 2);
@@ -86,7 +89,6 @@ public class EnrollmentTests : IClassFixture<Backend>
             Assert.True(File.Exists("recorded_data/frustum_data.json"));
 
             UserDataManager.Instance.TestingToken = "refused-token";
-            var manager = acquisition.GetNode<AcquisitionManager>("AcquisitionManager");
             Assert.False(await manager.UploadData("tester", null, new UploadProgress { acquisition = acquisition }));
             tree.Finish();
             Assert.Single(Directory.GetFiles(Path.Combine(_backend.Data, "uploads/tester")));

@@ -1,5 +1,5 @@
 // Stand-in for Godot's math types, with Godot's conventions: column vectors, Projection columns X..W,
-// Basis rows Row0..Row2, orthonormal Transform3D.Inverse.
+// Basis built from its columns (axes) and kept as rows Row0..Row2, orthonormal Transform3D.Inverse.
 using System;
 
 namespace Godot
@@ -44,16 +44,16 @@ namespace Godot
         public static Vector4 operator /(Vector4 v, float s) => new(v.X / s, v.Y / s, v.Z / s, v.W / s);
     }
 
-    public struct Basis(Vector3 row0, Vector3 row1, Vector3 row2)
+    public struct Basis(Vector3 column0, Vector3 column1, Vector3 column2)
     {
-        public Vector3 Row0 = row0, Row1 = row1, Row2 = row2;
+        public Vector3 Row0 = new(column0.X, column1.X, column2.X), Row1 = new(column0.Y, column1.Y, column2.Y), Row2 = new(column0.Z, column1.Z, column2.Z);
         public static Basis Identity => new(new(1, 0, 0), new(0, 1, 0), new(0, 0, 1));
         public Vector3 X => new(Row0.X, Row1.X, Row2.X);
         public Vector3 Y => new(Row0.Y, Row1.Y, Row2.Y);
         public Vector3 Z => new(Row0.Z, Row1.Z, Row2.Z);
-        public Basis Transposed() => new(X, Y, Z);
+        public Basis Transposed() => new(Row0, Row1, Row2);
         public static Vector3 operator *(Basis b, Vector3 v) => new(Dot(b.Row0, v), Dot(b.Row1, v), Dot(b.Row2, v));
-        public static Basis operator *(Basis a, Basis b) => new Basis(b.Transposed() * a.Row0, b.Transposed() * a.Row1, b.Transposed() * a.Row2);
+        public static Basis operator *(Basis a, Basis b) => new(a * b.X, a * b.Y, a * b.Z);
         private static float Dot(Vector3 a, Vector3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
     }
 

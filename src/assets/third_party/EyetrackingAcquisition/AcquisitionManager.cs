@@ -47,6 +47,10 @@ public partial class AcquisitionManager : Node3D
     private Transform3D _rightEyeTransform;
     private bool _frustumRecorded = false;
     
+    // The views and the target as the main thread last saw them, for the acquisition thread
+    private readonly object _viewLock = new object();
+    private Vector3 _targetPosition;
+    
     public override void _Ready()
     {
         // Calculate frame interval
@@ -94,13 +98,17 @@ public partial class AcquisitionManager : Node3D
                 Vector2 renderSize = xrInterface.GetRenderTargetSize();
                 float aspectRatio = renderSize.X / renderSize.Y;
                 
-                // Get projections from the OpenXR interface instead of the camera
-                _leftProjection = xrInterface.GetProjectionForView(0, aspectRatio, VrCamera.Near, VrCamera.Far);
-                _rightProjection = xrInterface.GetProjectionForView(1, aspectRatio, VrCamera.Near, VrCamera.Far);
-                
-                // Get the eye transforms
-                _leftEyeTransform = xrInterface.GetTransformForView(0, XrOrigin.GlobalTransform);
-                _rightEyeTransform = xrInterface.GetTransformForView(1, XrOrigin.GlobalTransform);
+                lock (_viewLock)
+                {
+                    // Get projections from the OpenXR interface instead of the camera
+                    _leftProjection = xrInterface.GetProjectionForView(0, aspectRatio, VrCamera.Near, VrCamera.Far);
+                    _rightProjection = xrInterface.GetProjectionForView(1, aspectRatio, VrCamera.Near, VrCamera.Far);
+                    
+                    // Get the eye transforms
+                    _leftEyeTransform = xrInterface.GetTransformForView(0, XrOrigin.GlobalTransform);
+                    _rightEyeTransform = xrInterface.GetTransformForView(1, XrOrigin.GlobalTransform);
+                    _targetPosition = Target.GlobalTransform.Origin;
+                }
                 
                 // Record frustum data once
                 if (!_frustumRecorded)
@@ -133,7 +141,7 @@ public partial class AcquisitionManager : Node3D
 
         // Extract look direction vector
         Vector3 lookDirection = -cameraTransform.Basis.Z;
-        Vector3 horizLookDirection = new Vector3(0, 0, lookDirection.Z).Normalized();
+        Vector3 horizLookDirection = new Vector3(lookDirection.X, 0, lookDirection.Z).Normalized();
 
         // Position the rig so the camera sits at Distance from the target
         Vector3 cameraPosition = VrCamera.Position;
@@ -188,8 +196,13 @@ public partial class AcquisitionManager : Node3D
             float aspectRatio = renderSize.X / renderSize.Y;
             
             // Project target using the OpenXR projections
-            Vector2 targetScreenLeft = ProjectPointWithTransform(Target.GlobalTransform.Origin, _leftEyeTransform, _leftProjection);
-            Vector2 targetScreenRight = ProjectPointWithTransform(Target.GlobalTransform.Origin, _rightEyeTransform, _rightProjection);
+            Vector2 targetScreenLeft;
+            Vector2 targetScreenRight;
+            lock (_viewLock)
+            {
+                targetScreenLeft = ProjectPointWithTransform(_targetPosition, _leftEyeTransform, _leftProjection);
+                targetScreenRight = ProjectPointWithTransform(_targetPosition, _rightEyeTransform, _rightProjection);
+            }
             
             // Create and return the eye data with timestamp
             var data = new EyeData(targetScreenLeft, targetScreenRight);
@@ -320,14 +333,17 @@ public partial class AcquisitionManager : Node3D
     // Method to update TargetInScreenSpace in your _Process() or after each frame
     private void UpdateScreenSpace()
     {
-        Vector2 targetScreenRight = ProjectPointWithTransform(
-            Target.GlobalTransform.Origin, 
-            _rightEyeTransform, 
-            _rightProjection
-        );
-        
-        // Update the public property
-        TargetInScreenSpace = targetScreenRight;
+        lock (_viewLock)
+        {
+            Vector2 targetScreenRight = ProjectPointWithTransform(
+                _targetPosition, 
+                _rightEyeTransform, 
+                _rightProjection
+            );
+            
+            // Update the public property
+            TargetInScreenSpace = targetScreenRight;
+        }
     }
     
     private void AcquisitionLoop()
