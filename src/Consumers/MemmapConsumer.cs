@@ -194,6 +194,16 @@ public partial class MemmapConsumer : EyeTrackingConsumer
         return new Vector3(x, y, -z);
     }
 
+    // Enable the consumer, creating the shared memory again after a Disable
+    public override void Enable()
+    {
+        base.Enable();
+        if (_sharedMem == null)
+        {
+            InitializeMemmap();
+        }
+    }
+
     // Disable the consumer
     public override void Disable()
     {
