@@ -1,15 +1,4 @@
 using Godot;
-using System;
-using System.Collections.Concurrent;
-using DirectShowLib;
-using OpenCvSharp;
-using IntPtr = System.IntPtr;
-using static OpenCvSharp.Cv2;
-using System.Net.Sockets;
-using System.Text.Json;
-
-using System.Net.WebSockets;
-using System.Security.Cryptography;
 
 // Class to hold and manage eye data
 public class EyeData{
