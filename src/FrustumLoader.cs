@@ -17,8 +17,8 @@ public partial class FrustumLoader : Node
     public DateTime RecordedAt { get; private set; }
 
     // Inverse projection matrices for unprojecting coordinates
-    public Godot.Projection _invLeft { get; private set; }
-    public Godot.Projection _invRight { get; private set; }
+    public Godot.Projection InverseLeftProjection { get; private set; }
+    public Godot.Projection InverseRightProjection { get; private set; }
 
     // Path to our data file
     private string _dataFilePath;
@@ -69,8 +69,8 @@ public partial class FrustumLoader : Node
             RecordedAt = DateTime.ParseExact(data.RecordedAt, "yyyy-MM-dd_HH-mm-ss", null);
 
             // Compute and cache the inverses
-            _invLeft = LeftProjection.Inverse();
-            _invRight = RightProjection.Inverse();
+            InverseLeftProjection = LeftProjection.Inverse();
+            InverseRightProjection = RightProjection.Inverse();
 
             IsLoaded = true;
             GD.Print($"Frustum data loaded successfully from {_dataFilePath}");
@@ -143,7 +143,7 @@ public partial class FrustumLoader : Node
 		);
 
 		// 2) unproject to get x/y/z in “view” space
-		Godot.Projection invProj = useLeftEye ? _invLeft : _invRight;
+		Godot.Projection invProj = useLeftEye ? InverseLeftProjection : InverseRightProjection;
 		Vector3 viewPos = UnprojectNDC(ndc, invProj);
 
 		// 3) convert to yaw/pitch in godot 3D coordinates

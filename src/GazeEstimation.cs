@@ -76,25 +76,25 @@ public partial class GazeEstimation : EyeTrackingProducer
         
         while (!_cts.IsCancellationRequested)
         {
-            Mat testimg = null;
+            Mat frame = null;
             
             try
             {
                 // Get camera frame
-                testimg = cameraManager.GetCameraFrame();
+                frame = cameraManager.GetCameraFrame();
                 
-                if (testimg == null || testimg.Empty())
+                if (frame == null || frame.Empty())
                 {
                     if (SleepOnEmptyFrame > 0) Thread.Sleep(SleepOnEmptyFrame);
                     continue;
                 }
                 
                 // Split the frame into left and right eye images
-                var leftROI = new Rect(0, 0, testimg.Width / 2, testimg.Height);
-                var rightROI = new Rect(testimg.Width / 2, 0, testimg.Width / 2, testimg.Height);
+                var leftROI = new Rect(0, 0, frame.Width / 2, frame.Height);
+                var rightROI = new Rect(frame.Width / 2, 0, frame.Width / 2, frame.Height);
                 
-                testimg[leftROI].CopyTo(_leftEyeImage);
-                testimg[rightROI].CopyTo(_rightEyeImage);
+                frame[leftROI].CopyTo(_leftEyeImage);
+                frame[rightROI].CopyTo(_rightEyeImage);
                 
                 // Process frame
                 ProcessFrame(_leftEyeImage, _rightEyeImage, results);
@@ -124,10 +124,10 @@ public partial class GazeEstimation : EyeTrackingProducer
             }
             finally
             {
-                // Ensure testimg is always properly disposed
-                if (testimg != null && !testimg.IsDisposed)
+                // Ensure frame is always properly disposed
+                if (frame != null && !frame.IsDisposed)
                 {
-                    testimg.Dispose();
+                    frame.Dispose();
                 }
             }
         }

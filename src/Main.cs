@@ -21,7 +21,7 @@ public partial class Main : Node
         private GazeEstimation gazeEstimation;
         private VRChatConsumer vrchatConsumer;
         private MemmapConsumer memmapConsumer;
-        private VRCFT.VRCFTConsumer vrftConsumer;
+        private VRCFT.VRCFTConsumer vrcftConsumer;
         private DebugViewer debugViewer;
 
         //Models
@@ -81,14 +81,14 @@ public partial class Main : Node
             // Initialize consumers
             vrchatConsumer = new VRChatConsumer("VRChat Consumer", "127.0.0.1", 9000);
             memmapConsumer = new MemmapConsumer("Memmap Consumer");
-            vrftConsumer = new VRCFT.VRCFTConsumer("VRCFT Consumer");
+            vrcftConsumer = new VRCFT.VRCFTConsumer("VRCFT Consumer");
             debugViewer = new DebugViewer("Debug Viewer");
 
             // Registering consumers with the GazeEstimation node
             gazeEstimation.RegisterObserver(vrchatConsumer);
             gazeEstimation.RegisterObserver(debugViewer);
             gazeEstimation.RegisterObserver(memmapConsumer);
-            gazeEstimation.RegisterObserver(vrftConsumer);
+            gazeEstimation.RegisterObserver(vrcftConsumer);
         }
 
         private void ShowStartupError()
@@ -121,7 +121,7 @@ public partial class Main : Node
             {
                 if (vrchatConsumer != null) vrchatConsumer.Enabled = etSettings.submit_to_vrchat_osc;
                 if (memmapConsumer != null) memmapConsumer.Enabled = etSettings.submit_to_openxr;
-                if (vrftConsumer != null) vrftConsumer.Enabled = etSettings.submit_to_vrcft;
+                if (vrcftConsumer != null) vrcftConsumer.Enabled = etSettings.submit_to_vrcft;
                 if (debugViewer != null) debugViewer.Enabled = etSettings.submit_to_viewer;
             }
             

@@ -108,9 +108,9 @@ public partial class MemmapConsumer : EyeTrackingConsumer
             var rightX = data.RightEyeX;
             var rightY = data.RightEyeY;
 
-            bool rightXEmpty = rightX == 0f && rightY == 0f;
+            bool rightEmpty = rightX == 0f && rightY == 0f;
 
-            if (rightXEmpty)
+            if (rightEmpty)
             {
                 rightX = leftX;
                 rightY = leftY;
