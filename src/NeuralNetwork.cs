@@ -148,8 +148,7 @@ public partial class NeuralNetwork : Node
         if (tensorOutput != null)
         {
             // Convert tensor to a float array for easier handling
-            var predictions = tensorOutput.ToArray();
-            return predictions;
+            return tensorOutput.ToArray();
         }
         
         GD.PrintErr("Output is not a float tensor");

@@ -102,7 +102,7 @@ public partial class Ui : Node
 	}
 	private void OnUserTrainedModelsChanged(Godot.Collections.Array<string> newUserTrainedModels)
 	{
-		model_names = (Godot.Collections.Array<string>)(newUserTrainedModels);
+		model_names = newUserTrainedModels;
 		selectedModelIndex = -1;
 
 		if (!string.IsNullOrEmpty(etSettings.selected_model))
@@ -398,7 +398,7 @@ public partial class Ui : Node
 					};
 					try
 					{
-						Process process = Process.Start(startInfo);
+						Process.Start(startInfo);
 						GD.Print("BeyondETEnroll launched successfully");
 					}
 					catch (System.Exception e)

@@ -147,9 +147,6 @@ public partial class MemmapConsumer : EyeTrackingConsumer
                 (leftDirection.Z + rightDirection.Z) / 2
             ).Normalized();
 
-            // Calculate confidence based on eye tracking confidence
-            float confidence = data.Confidence;
-
             // Create the shared gaze data
             var sharedData = new SharedGazeData
             {
@@ -162,7 +159,7 @@ public partial class MemmapConsumer : EyeTrackingConsumer
                 CombinedX = combinedDirection.X,
                 CombinedY = combinedDirection.Y,
                 CombinedZ = combinedDirection.Z,
-                Confidence = confidence,
+                Confidence = data.Confidence,
                 Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 IsValid = 1
             };

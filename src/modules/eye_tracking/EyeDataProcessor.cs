@@ -14,9 +14,7 @@ public class EyeDataProcessor
         if (eyeData == null)
             return false;
 
-        float eyeTimestamp = eyeData.Timestamp;
-
-        float age = frameTimestamp - eyeTimestamp;
+        float age = frameTimestamp - eyeData.Timestamp;
         bool isValid = age >= 0f && age <= MaxEyeDataAge;
 
         return isValid;

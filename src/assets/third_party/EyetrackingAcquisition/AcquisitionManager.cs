@@ -206,7 +206,7 @@ public partial class AcquisitionManager : Node3D
             
             // Create and return the eye data with timestamp
             var data = new EyeData(targetScreenLeft, targetScreenRight);
-            data.Timestamp = (float)Time.GetTicksMsec() / 1000.0f; // Set current timestamp
+            data.Timestamp = Time.GetTicksMsec() / 1000.0f; // Set current timestamp
             return data;
         }
         catch (Exception e)
@@ -249,7 +249,7 @@ public partial class AcquisitionManager : Node3D
 	private bool ProcessFrame(CancellationToken cancellationToken)
 	{
         // Record frame timestamp
-        float frameTimestamp = (float)Time.GetTicksMsec() / 1000.0f;
+        float frameTimestamp = Time.GetTicksMsec() / 1000.0f;
 		
 		try
 		{
@@ -266,7 +266,7 @@ public partial class AcquisitionManager : Node3D
 			}
 			
 			// Record when we got the frame
-			float frameProcessedTime = (float)Time.GetTicksMsec() / 1000.0f;
+			float frameProcessedTime = Time.GetTicksMsec() / 1000.0f;
 			
 			// Increment frame counter
 			_frameCount++;
@@ -303,7 +303,7 @@ public partial class AcquisitionManager : Node3D
 			}
 			
 			// Calculate and wait remaining time to achieve target framerate (optional)
-			float processTime = ((float)Time.GetTicksMsec() / 1000.0f) - frameTimestamp;
+			float processTime = Time.GetTicksMsec() / 1000.0f - frameTimestamp;
 			int sleepTime = (int)Math.Max(0, (_frameInterval - processTime) * 1000);
 			if (sleepTime > 0)
 			{
