@@ -26,7 +26,9 @@ public static class Host
         if (Environment.GetEnvironmentVariable("BIGEYE_FRAMES") is { Length: > 0 } frames)
             Environment.SetEnvironmentVariable("BIGEYE_FRAMES", Path.GetFullPath(frames));
         Directory.SetCurrentDirectory(ProjectDir());
-        return Run(args, Console.In);
+        // As the engine's does, the process ends with the main loop, whatever threads the scripts leave running
+        Environment.Exit(Run(args, Console.In));
+        return 0;
     }
 
     // src/, the Godot project folder, found above the host's own folder.
