@@ -26,7 +26,7 @@ public static class Host
         if (Environment.GetEnvironmentVariable("BIGEYE_FRAMES") is { Length: > 0 } frames)
             Environment.SetEnvironmentVariable("BIGEYE_FRAMES", Path.GetFullPath(frames));
         Directory.SetCurrentDirectory(ProjectDir());
-        // As the engine's does, the process ends with the main loop, whatever threads the scripts leave running
+        // Like the engine, end the process with the main loop, whatever threads the scripts leave running
         Environment.Exit(Run(args, Console.In));
         return 0;
     }
