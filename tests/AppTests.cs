@@ -112,8 +112,8 @@ public class AppTests : IClassFixture<Backend>
         string user = NewUser(settings => { settings.downloaded_models.Add(model); settings.selected_model = model; });
         using var app = new Proc("Run", "", user, bigeyeFrames: "stubs/Run/bigeye.mp4");
         vrchat.WaitFor(Gaze, 20);
-        // The last frame's top-left corner is black.
-        app.WaitFor("Attempting to reset camera via HID command");
+        // The last frame's top-left corner is black, 20 s into the video.
+        app.WaitFor("Attempting to reset camera via HID command", seconds: 45);
 
         app.Type("key UpArrow", "key Space");
         app.WaitFor("Camera enabled: False");
@@ -121,7 +121,9 @@ public class AppTests : IClassFixture<Backend>
         int sent = vrchat.Count(Gaze);
         Thread.Sleep(1500);
         Assert.Equal(sent, vrchat.Count(Gaze));
-        Assert.True(vrchat.Output.Split('\n').Where(line => line.StartsWith(Gaze)).Distinct().Count() > 10);
+        var gazes = vrchat.Output.Split('\n').Where(line => line.StartsWith(Gaze)).ToList();
+        Assert.True(gazes.Distinct().Count() > 10);
+        Assert.DoesNotContain(gazes, line => line.Contains("NaN"));
         app.Quit();
     }
 
