@@ -174,19 +174,20 @@ private bool SetupCamera()
             return;
         }
 
+        _searching = true;
         _searchThread = new Thread(FindCameraLoop);
         _searchThread.Start();
     }
 
     private async void FindCameraLoop()
     {
-        if (_videoCapture is not null || _searching)
+        if (_videoCapture is not null)
         {
             GD.PrintErr("Not starting a search for eyetracking cameras as a previous instance has not been properly released.");
+            _searching = false;
             return;
         }
 
-        _searching = true;
         while (_searching)
         {
             try
@@ -247,7 +248,7 @@ private bool SetupCamera()
                 // Check the top-left corner's pixel values are not all zero
                 if (frame.Width >= 10 && frame.Height >= 10)
                 {
-                    var corner = frame[new Rect(0, 0, 10, 10)]; // Sample 10x10 corner
+                    using var corner = frame[new Rect(0, 0, 10, 10)]; // Sample 10x10 corner
                     Scalar cornerSum = Cv2.Sum(corner);
 
                     // If any channel has a non-zero value, this isn't a solid black corner
@@ -262,6 +263,7 @@ private bool SetupCamera()
                     {
                         GD.Print("Corner 10x10 pixels sum to 0, resetting camera");
                         ResetCamera();
+                        frame.Dispose();
                         throw new FormatException("Captured frames have invalid format.");
                     }
                 }
@@ -281,6 +283,7 @@ private bool SetupCamera()
 
                             ReleaseCamera();
                             StartCameraSearch();
+                            frame.Dispose();
                             throw new FormatException("Too many duplicate frames! Reinitializing cameras...");
                         }
                     }
@@ -298,6 +301,7 @@ private bool SetupCamera()
                 GD.PrintErr("Failed to read frame from camera");
 
                 captureFailureCount += 1;
+                frame.Dispose();
                 if (captureFailureCount >= MaxFailureAttempts)
                 {
                     captureFailureCount = 0;
@@ -306,7 +310,6 @@ private bool SetupCamera()
                     StartCameraSearch();
                     throw new FormatException("Could not read frames: camera disconnected.");
                 }
-                frame.Dispose();
                 return null;
             }
         }

@@ -93,8 +93,8 @@ public partial class GazeEstimation : EyeTrackingProducer
                 var leftROI = new Rect(0, 0, frame.Width / 2, frame.Height);
                 var rightROI = new Rect(frame.Width / 2, 0, frame.Width / 2, frame.Height);
                 
-                frame[leftROI].CopyTo(_leftEyeImage);
-                frame[rightROI].CopyTo(_rightEyeImage);
+                using (var left = frame[leftROI]) left.CopyTo(_leftEyeImage);
+                using (var right = frame[rightROI]) right.CopyTo(_rightEyeImage);
                 
                 // Process frame
                 ProcessFrame(_leftEyeImage, _rightEyeImage, results);
@@ -110,11 +110,13 @@ public partial class GazeEstimation : EyeTrackingProducer
                         RightEyeY = results.ContainsKey(3) ? results[3] : 0.5f,
                         LeftEyeImage = _leftEyeImage.Clone(),
                         RightEyeImage = _rightEyeImage.Clone(),
-                        Timestamp = (long)(Time.GetTicksMsec() / 1000.0f)
+                        Timestamp = (long)Time.GetTicksMsec()
                     };
                     
                     // Notify observers
                     NotifyObservers(trackingData);
+                    trackingData.LeftEyeImage.Dispose();
+                    trackingData.RightEyeImage.Dispose();
                 }
             }
             catch (Exception e)
@@ -190,7 +192,7 @@ public partial class GazeEstimation : EyeTrackingProducer
         GD.Print($"Running benchmark with {BenchmarkIterations} iterations...");
         
         // Clone the frame to avoid any in-place processing issues
-        var benchmarkFrame = frame.Clone();
+        using var benchmarkFrame = frame.Clone();
         
         _neuralNetwork.ProcessFrame(benchmarkFrame, false); // Warmup run
         
@@ -220,7 +222,7 @@ public partial class GazeEstimation : EyeTrackingProducer
     public void ProcessTestImage(string imagePath)
     {
         GD.Print("Loading test image from: " + imagePath);
-        var image = Cv2.ImRead(imagePath, ImreadModes.Color);
+        using var image = Cv2.ImRead(imagePath, ImreadModes.Color);
         
         // Process the test image, using it for both eyes
         var results = ProcessFrame(image, image);

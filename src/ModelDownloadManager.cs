@@ -47,15 +47,15 @@ public partial class ModelDownloadManager : Node
     }
 
     /// <summary>
-    /// Removes the "(n)" numbering and everything after it so that comparisons work across variations.
+    /// Removes the "(n)" numbering and everything after it, or else the extension, so that comparisons work across variations.
     /// Example:
     ///   "Model(1).onnx" → "Model"
-    ///   "Model.onnx"    → "Model.onnx"
+    ///   "Model.onnx"    → "Model"
     /// </summary>
     private string GetBaseModelName(string fileName)
     {
         int parenIndex = fileName.IndexOf('(');
-        return parenIndex > 0 ? fileName.Substring(0, parenIndex) : fileName;
+        return parenIndex > 0 ? fileName.Substring(0, parenIndex) : Path.GetFileNameWithoutExtension(fileName);
     }
 
     /// <summary>

@@ -42,6 +42,10 @@ public class OneEuroFilter
             return value;
         }
         
+        // No time has passed since the last value: the estimate stays where it is
+        if (time == _lastTime)
+            return _lastValue;
+        
         // Calculate derivative
         float delta = (value - _lastValue) / (time - _lastTime);
         

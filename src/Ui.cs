@@ -45,10 +45,16 @@ public partial class Ui : Node
 	[Signal]
 	public delegate void EnableCameraEventHandler();
 
-	public override void _Ready()
+	public override void _EnterTree()
 	{
 		UserDataManager.Instance.UserIdChanged += OnUserIdChanged;
 		UserDataManager.Instance.UserTrainedModelsChanged += OnUserTrainedModelsChanged;
+	}
+
+	public override void _ExitTree()
+	{
+		UserDataManager.Instance.UserIdChanged -= OnUserIdChanged;
+		UserDataManager.Instance.UserTrainedModelsChanged -= OnUserTrainedModelsChanged;
 	}
 
 	public override void _Process(double delta)

@@ -115,6 +115,30 @@ public class GazeTests
     }
 
     [Fact]
+    public void VRChatConsumerFiltersWithTheParametersSetOnIt()
+    {
+        int port = Repo.FreePort();
+        using var receiver = StartReceiver(port);
+        var consumer = new VRChatConsumer("VRChat Consumer", "127.0.0.1", port);
+        consumer.OnEyeDataUpdate(new EyeTrackingData { LeftEyeX = 0.2f, LeftEyeY = 0.2f });
+        receiver.WaitFor("/tracking/eye/LeftRightPitchYaw");
+
+        // A cutoff this high leaves nothing to smooth: the next gaze is sent as it is
+        consumer.MinCutoff = 1e6f;
+        Thread.Sleep(100);
+        consumer.OnEyeDataUpdate(new EyeTrackingData { LeftEyeX = 0.8f, LeftEyeY = 0.8f });
+        receiver.WaitFor("/tracking/eye/LeftRightPitchYaw", 2);
+
+        var frustum = new FrustumLoader();
+        frustum.LoadFrustumData();
+        var angles = frustum.ScreenPositionToViewAngles(new Vector2(0.8f, 0.8f), true);
+        string line = receiver.Output.Split('\n').Last(l => l.StartsWith("/tracking/eye/LeftRightPitchYaw "));
+        float[] sent = line.Split(' ').Skip(2).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+        Assert.Equal(angles.Y, sent[0], 1e-2f);
+        Assert.Equal(angles.X, sent[1], 1e-2f);
+    }
+
+    [Fact]
     public void VRCFTConsumerSendsEachEyesDirectionToTheModulePort()
     {
         using var receiver = StartReceiver(VRCFT.VRCFTConsumer.ModulePort);
@@ -155,6 +179,7 @@ public class GazeTests
         float alpha = 1f / (1f + 1f / (2f * MathF.PI * 0.1f));
         float smoothed = filter.Filter(1.0f, 0.1f);
         Assert.Equal(0.2f + 0.8f * alpha, smoothed, 4);
+        Assert.Equal(smoothed, filter.Filter(0.5f, 0.1f));
 
         var responsive = new OneEuroFilter(1.0f, 10f, 1.0f);
         responsive.Filter(0.2f, 0f);

@@ -27,7 +27,6 @@ public class PartsTests : IClassFixture<Backend>
         try
         {
             camera.StartCameraSearch();
-            Thread.Sleep(300);
             camera.StartCameraSearch();
         }
         finally
@@ -48,8 +47,10 @@ public class PartsTests : IClassFixture<Backend>
         string models = ProjectSettings.GlobalizePath("user://models");
         Directory.CreateDirectory(models);
         string older = Path.Combine(models, "2025-06-01_12-00-00_gaze(1).model");
+        string unnumbered = Path.Combine(models, "2025-06-01_12-00-00_gaze.model");
         string other = Path.Combine(models, "2025-06-01_12-00-00_other.model");
         File.WriteAllText(older, "older");
+        File.WriteAllText(unnumbered, "older");
         File.WriteAllText(other, "other");
 
         var manager = new ModelDownloadManager();
@@ -63,6 +64,7 @@ public class PartsTests : IClassFixture<Backend>
         Assert.Equal([downloaded], ready);
         Assert.Equal(File.ReadAllBytes(Repo.SampleModel), File.ReadAllBytes(downloaded));
         Assert.False(File.Exists(older));
+        Assert.False(File.Exists(unnumbered));
         Assert.True(File.Exists(other));
 
         manager.OnModelSelected(other);

@@ -27,6 +27,9 @@ public partial class DebugViewer : EyeTrackingConsumer
 
     protected override void ProcessData(EyeTrackingData data)
     {
+        // Filter with the parameters as they are set now
+        foreach (var filter in new[] { _leftEyeXFilter, _leftEyeYFilter, _rightEyeXFilter, _rightEyeYFilter })
+            (filter.MinCutoff, filter.Beta, filter.DCutoff) = (MinCutoff, Beta, DCutoff);
         float timestamp = Time.GetTicksMsec() / 1000f;
 
         var leftX = _leftEyeXFilter.Filter(data.LeftEyeX, timestamp);
@@ -36,7 +39,7 @@ public partial class DebugViewer : EyeTrackingConsumer
 
         if (data.LeftEyeImage != null)
         {
-            var leftEyeImageWithData = data.LeftEyeImage.Clone();
+            using var leftEyeImageWithData = data.LeftEyeImage.Clone();
             DrawGrid(leftEyeImageWithData);
             DrawEyePosition(leftEyeImageWithData, data.LeftEyeX, data.LeftEyeY, new Scalar(255, 255, 255), "Raw");
             DrawEyePosition(leftEyeImageWithData, leftX, leftY, new Scalar(0, 255, 0), "Filtered");
@@ -45,7 +48,7 @@ public partial class DebugViewer : EyeTrackingConsumer
 
         if (data.RightEyeImage != null)
         {
-            var rightEyeImageWithData = data.RightEyeImage.Clone();
+            using var rightEyeImageWithData = data.RightEyeImage.Clone();
             DrawGrid(rightEyeImageWithData);
             DrawEyePosition(rightEyeImageWithData, data.RightEyeX, data.RightEyeY, new Scalar(255, 255, 255), "Raw");
             DrawEyePosition(rightEyeImageWithData, rightX, rightY, new Scalar(0, 255, 0), "Filtered");

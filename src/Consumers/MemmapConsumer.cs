@@ -101,6 +101,10 @@ public partial class MemmapConsumer : EyeTrackingConsumer
 
         try
         {
+            // Filter with the parameters as they are set now
+            foreach (var filter in new[] { _leftEyeXFilter, _leftEyeYFilter, _rightEyeXFilter, _rightEyeYFilter })
+                (filter.MinCutoff, filter.Beta, filter.DCutoff) = (MinCutoff, Beta, DCutoff);
+
             // Apply filters to get timestamp and filtered eye positions
             float timestamp = Time.GetTicksMsec() / 1000f;
             var leftX = _leftEyeXFilter.Filter(data.LeftEyeX, timestamp);

@@ -54,6 +54,10 @@ public partial class VRChatConsumer : EyeTrackingConsumer
         var oscClient = _oscClient;
         if (oscClient == null) return;
 
+        // Filter with the parameters as they are set now
+        foreach (var filter in new[] { _leftEyeXFilter, _leftEyeYFilter, _rightEyeXFilter, _rightEyeYFilter })
+            (filter.MinCutoff, filter.Beta, filter.DCutoff) = (MinCutoff, Beta, DCutoff);
+
         // Apply filters to get filtered eye positions; the left eye stands in for a missing right eye
         float timestamp = Time.GetTicksMsec() / 1000f;
         var leftX = _leftEyeXFilter.Filter(data.LeftEyeX, timestamp);

@@ -1,5 +1,5 @@
-// Stand-in for Godot's object model, node tree and main loop: signals, deferred calls, _Ready / _Process /
-// _ExitTree, scene changes and quitting, as the engine runs them on its main thread.
+// Stand-in for Godot's object model, node tree and main loop: signals, deferred calls, _EnterTree / _Ready /
+// _Process / _ExitTree, scene changes and quitting, as the engine runs them on its main thread.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -106,6 +106,7 @@ namespace Godot
 
         public StringName Name { get => _name ?? GetType().Name; set => _name = value; }
 
+        public virtual void _EnterTree() { }
         public virtual void _Ready() { }
         public virtual void _Process(double delta) { }
         public virtual void _ExitTree() { }
@@ -140,6 +141,7 @@ namespace Godot
         internal void EnterTree(SceneTree tree)
         {
             _tree = tree;
+            SceneTree.Guard(_EnterTree);
             foreach (var child in _children.ToArray())
                 child.EnterTree(tree);
         }

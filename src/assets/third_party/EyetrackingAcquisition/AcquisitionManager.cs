@@ -257,7 +257,7 @@ public partial class AcquisitionManager : Node3D
 				return false;
 			
 			// Get a new frame from camera
-			Mat frame = _cameraManager.GetCameraFrame();
+			using Mat frame = _cameraManager.GetCameraFrame();
 			
 			if (frame == null || frame.Empty())
 			{
@@ -317,13 +317,10 @@ public partial class AcquisitionManager : Node3D
 			GD.PrintErr($"Error in acquisition loop: {e.Message}");
 			GD.PrintErr(e.StackTrace);
 			
-			if(e is FormatException)
-			{	
-				_recording = false;
-				if (AcquisitionSource != null)
-				{
-					AcquisitionSource.CallDeferred("emit_signal", TestAcquisition.SignalName.RecordingError, e.Message);
-				}
+			_recording = false;
+			if (AcquisitionSource != null)
+			{
+				AcquisitionSource.CallDeferred("emit_signal", TestAcquisition.SignalName.RecordingError, e.Message);
 			}
 
 			return false;
